@@ -1,0 +1,26 @@
+using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
+using System;
+
+namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
+{
+  /// <summary>
+  /// Maps the formula name NOW to the method Now in DateTimeFunctions; the method is resolved by
+  /// this string, so both names must change together.
+  /// </summary>
+  internal class FunctionInfo_Now : OrdinaryFunctionInfoBase
+  {
+    /// <summary>
+    /// Gets the name of the function that this information is about when it is
+    /// parsed from a formula.
+    /// </summary>
+    /// <value>The name.</value>
+    internal override string Name => "NOW";
+
+    /// <summary>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.DateTimeFunctions"/>
+    /// that implements the function.
+    /// </summary>
+    /// <value>The name of the implementation method.</value>
+    protected override string ImplementationMethodName => "Now";
+  }
+}

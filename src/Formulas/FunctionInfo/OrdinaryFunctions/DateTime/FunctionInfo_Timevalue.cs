@@ -1,0 +1,31 @@
+using System;
+using Renlerio.CalcEngine.Formulas.Clauses;
+using Renlerio.CalcEngine.Formulas.Expressions;
+using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
+using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
+using Renlerio.CalcEngine.Formulas.Extensions;
+using System.Linq.Expressions;
+
+namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
+{
+  /// <summary>
+  /// Maps the formula name TIMEVALUE to the method Timevalue in DateTimeFunctions; the method is
+  /// resolved by this string, so its spelling and casing must match the method exactly.
+  /// </summary>
+  internal class FunctionInfo_Timevalue : OrdinaryFunctionInfoBase
+  {
+    /// <summary>
+    /// Gets the name of the function that this information is about when it is
+    /// parsed from a formula.
+    /// </summary>
+    /// <value>The name.</value>
+    internal override string Name => "TIMEVALUE";
+
+    /// <summary>
+    /// Gets the name of the method in <see cref="DateTimeFunctions"/>
+    /// that implements the function.
+    /// </summary>
+    /// <value>The name of the implementation method.</value>
+    protected override string ImplementationMethodName => "Timevalue";
+  }
+}

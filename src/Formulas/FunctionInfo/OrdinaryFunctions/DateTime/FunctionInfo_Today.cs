@@ -1,0 +1,31 @@
+using Renlerio.CalcEngine.Formulas.Clauses;
+using Renlerio.CalcEngine.Formulas.Expressions;
+using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
+using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
+using System;
+using System.Linq.Expressions;
+
+namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
+{
+  /// <summary>
+  /// Maps the formula name TODAY to the method Today in DateTimeFunctions; the method is resolved
+  /// by this string, so renaming the method without updating it breaks every formula that uses
+  /// TODAY.
+  /// </summary>
+  internal class FunctionInfo_Today : OrdinaryFunctionInfoBase
+  {
+    /// <summary>
+    /// Gets the name of the function that this information is about when it is
+    /// parsed from a formula.
+    /// </summary>
+    /// <value>The name.</value>
+    internal override string Name => "TODAY";
+
+    /// <summary>
+    /// Gets the name of the method in <see cref="DateTimeFunctions"/>
+    /// that implements the function.
+    /// </summary>
+    /// <value>The name of the implementation method.</value>
+    protected override string ImplementationMethodName => "Today";
+  }
+}

@@ -1,0 +1,23 @@
+namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Financial
+{
+  /// <summary>
+  /// Maps the formula name NPER to the method Nper in FinancialFunctions; the method is found by
+  /// this string, so both names must change together.
+  /// </summary>
+  internal class FunctionInfo_Nper : OrdinaryFunctionInfoBase
+  {
+    /// <summary>
+    /// Gets the name of the function that this information is about when it is
+    /// parsed from a formula.
+    /// </summary>
+    /// <value>The name.</value>
+    internal override string Name => "NPER";
+
+    /// <summary>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.FinancialFunctions"/>
+    /// that implements the function.
+    /// </summary>
+    /// <value>The name of the implementation method.</value>
+    protected override string ImplementationMethodName => "Nper";
+  }
+}

@@ -1,0 +1,27 @@
+using Renlerio.CalcEngine.Formulas.FunctionInfo;
+using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
+using System.Linq.Expressions;
+
+namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
+{
+  /// <summary>
+  /// Maps the formula name OR to the method Or in LogicalFunctions; the method is looked up by this
+  /// string, so renaming either side breaks the link.
+  /// </summary>
+  internal class FunctionInfo_Or : OrdinaryFunctionInfoBase
+  {
+    /// <summary>
+    /// Gets the name of the function that this information is about when it is
+    /// parsed from a formula.
+    /// </summary>
+    /// <value>The name.</value>
+    internal override string Name => "OR";
+
+    /// <summary>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.LogicalFunctions"/>
+    /// that implements the function.
+    /// </summary>
+    /// <value>The name of the implementation method.</value>
+    protected override string ImplementationMethodName => "Or";
+  }
+}
