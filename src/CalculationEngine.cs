@@ -13,8 +13,6 @@ namespace Renlerio.CalcEngine
     using Renlerio.CalcEngine.SpecialValues;
     using Renlerio.CalcEngine.Extensions;
     using Renlerio.CalcEngine.Diagnostics;
-    using Renlerio.Core;
-    using Renlerio.Core.Extensions;
     using Renlerio.Core.Exceptions;
 
     using Microsoft.Extensions.Logging;

@@ -1,7 +1,6 @@
 using Renlerio.CalcEngine.Context;
 using Renlerio.CalcEngine.Data;
 using Renlerio.CalcEngine.Formulas;
-using Renlerio.Core.Extensions;
 using Renlerio.Core.Trees;
 using System;
 using System.Collections.Generic;
@@ -197,7 +196,7 @@ namespace Renlerio.CalcEngine
 
             foreach (var p in properties)
             {
-                var hasProperty = context.TryGetProperty(p, ref propertyContext);
+                var hasProperty = context.TryGetProperty(p, out propertyContext);
                 // Properties the context does not know get whole-number values.
                 var valueType = hasProperty ? propertyContext.Type : typeof(int);
 

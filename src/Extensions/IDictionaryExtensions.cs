@@ -7,7 +7,7 @@ namespace Renlerio.CalcEngine.Extensions
         /// <summary>
         /// Returns defaultValue only when the key is absent, not when the stored value is null.
         /// </summary>
-        public static TValue GetOrDefault<TKey, TValue> (this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+        public static TValue GetOrDefault<TKey, TValue> (this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default) =>
             !dictionary.TryGetValue (key, out TValue value) ? defaultValue : value;
     }
 }

@@ -23,7 +23,7 @@ namespace Renlerio.CalcEngine.Formulas
 
         public List<PropertyReference> Dependencies { get; set; }
 
-        public (string Marker, string Category)? RuleFlagIds { get; set; }
+        public (string categoryKey, string ruleFlagId)? RuleFlagIds { get; set; }
 
         public bool IsDebug { get; set; }
     }

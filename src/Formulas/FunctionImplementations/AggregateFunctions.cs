@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Renlerio.CalcEngine.Extensions;
-using Renlerio.CalcEngine.Formulas.Extensions;
-using Renlerio.CalcEngine.Formulas.Finance;
 using Renlerio.CalcEngine.Exceptions;
 using MoreLinq;
 using static System.Math;

@@ -158,6 +158,27 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
 
           public static double Rate(double nper, double pmt, double pval, double fval, double type) => Rate(nper, pmt, pval, fval, type, .1);
           public static double Rate(double nper, double pmt, double pval, double fval) => Rate(nper, pmt, pval, fval, 0, .1);
+          public static double Rate(double nper, double pmt, double pval) => Rate(nper, pmt, pval, 0, 0, .1);
+
+          /// <summary>
+          /// Newton's method from guess on the annuity relation that Pv, Fv and Pmt use,
+          /// pval * (1 + r)^nper + pmt * (1 + r * type) * ((1 + r)^nper - 1) / r + fval = 0,
+          /// until the rate settles; not rounded, since a rate is not money.
+          /// </summary>
+          public static double Rate(double nper, double pmt, double pval, double fval, double type, double guess)
+          {
+              double Balance(double r) => pval * Math.Pow(1 + r, nper) + ModPayment(pmt, r, (Int32)type) * (Math.Pow(1 + r, nper) - 1) / r + fval;
+              const double step = 1e-7;
+              var rate = guess;
+              for (var iteration = 0; iteration < 100; iteration++)
+              {
+                  var next = rate - Balance(rate) * step / (Balance(rate + step) - Balance(rate));
+                  if (Math.Abs(next - rate) < 1e-10)
+                      return next;
+                  rate = next;
+              }
+              throw new ArgumentException("RATE did not settle from the guess " + guess + ".");
+          }
 
           public static double Vdb(double cost, double salvage, double life, double start, double end, double factor, bool switchnot)
           {

@@ -13,7 +13,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo
         /// </summary>
         protected override MethodInfo GetMethodInfo(Expression[] parameters)
         {
-            return typeof(OrdinaryFunctions).GetMethod(ImplementationMethodName, parameters.Select(p => p.Type).ToArray()) ?? throw MethodNotFoundException(parameters.Select(p => p.Type));
+            return typeof(FunctionImplementations.OrdinaryFunctions).GetMethod(ImplementationMethodName, parameters.Select(p => p.Type).ToArray()) ?? throw MethodNotFoundException(parameters.Select(p => p.Type));
         }
     }
 }

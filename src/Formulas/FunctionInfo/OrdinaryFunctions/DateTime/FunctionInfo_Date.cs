@@ -1,6 +1,3 @@
-using Renlerio.CalcEngine.Formulas.Clauses;
-using Renlerio.CalcEngine.Formulas.Expressions;
-using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
 using System;

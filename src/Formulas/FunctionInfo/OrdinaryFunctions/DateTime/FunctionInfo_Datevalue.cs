@@ -1,8 +1,4 @@
-using Renlerio.CalcEngine.Formulas.Expressions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
-using Renlerio.CalcEngine.Formulas.Functions;
-using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
-using Renlerio.CalcEngine.Formulas.Extensions;
 using System;
 using System.Linq.Expressions;
 

@@ -1,8 +1,5 @@
 using System;
-using Renlerio.CalcEngine.Formulas.Clauses;
-using Renlerio.CalcEngine.Formulas.Expressions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
-using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
 using System.Linq.Expressions;
 
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime

@@ -1,7 +1,4 @@
-using Renlerio.CalcEngine.Formulas.Clauses;
-using Renlerio.CalcEngine.Formulas.Expressions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
-using Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions;
 using System;
 using System.Linq.Expressions;
 

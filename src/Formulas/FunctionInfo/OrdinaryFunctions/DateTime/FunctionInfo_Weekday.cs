@@ -1,4 +1,3 @@
-using Renlerio.CalcEngine.Formulas.Expressions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
 using System;
 using System.Linq.Expressions;

@@ -1,4 +1,3 @@
-using Renlerio.CalcEngine.Formulas.Expressions;
 using Renlerio.CalcEngine.Formulas.FunctionInfo;
 using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
 
