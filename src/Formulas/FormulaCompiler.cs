@@ -13,7 +13,7 @@ using Renlerio.CalcEngine.Formulas.FunctionInfo;
 using Renlerio.CalcEngine.Formulas.Helpers;
 using Renlerio.CalcEngine.Formulas.Parsing;
 using Microsoft.Extensions.Logging;
-using static Renlerio.CalcEngine.Formulas.Parsing.FormulaTypeManager;
+using static Renlerio.CalcEngine.Formulas.FormulaTypeManager;
 // ReSharper disable PossibleMultipleEnumeration
 
 namespace Renlerio.CalcEngine.Formulas
@@ -471,10 +471,11 @@ namespace Renlerio.CalcEngine.Formulas
                     var aggregatedExpression = Compose(node.Children[0], inputs, treeLevel + 1, lambdaParameterAction, true,
                         string.Equals(node.Token, "SUM", StringComparison.InvariantCultureIgnoreCase));
 
-                    // The aggregate's element type is taken from the generic arguments of the
-                    // composed set type, so the argument must compile to a generic enumerable for
-                    // Enumerable.Sum and the others to bind.
-                    var elementType = aggregatedExpression.Type.GenericTypeArguments;
+                    // Sum, Average, Max and Min bind to their non-generic numeric overloads; Count
+                    // is only generic, so it takes the element type of the composed set.
+                    var elementType = node.Token == "COUNT"
+                        ? new[] { aggregatedExpression.Type.GetElementType() ?? aggregatedExpression.Type.GenericTypeArguments[0] }
+                        : aggregatedExpression.Type.GenericTypeArguments;
                     // The token is used directly as the Enumerable method name, so these case
                     // labels must match LINQ method names exactly.
                     expression = Expression.Call(typeof(Enumerable), node.Token, elementType, aggregatedExpression);
@@ -495,7 +496,12 @@ namespace Renlerio.CalcEngine.Formulas
                     }
                     else
                     {
-                        expression = Expression.Call(FormulaMethods.SumIfWithoutSumRange, sumifRange, lambda);
+                        // The criteria lambda takes object, so one that takes the summed doubles
+                        // calls it.
+                        var value = Expression.Parameter(typeof(double));
+                        var doubleLambda = Expression.Lambda<Func<double, bool>>(
+                            Expression.Invoke(lambda, Expression.Convert(value, typeof(object))), value);
+                        expression = Expression.Call(FormulaMethods.SumIfWithoutSumRange, sumifRange, doubleLambda);
                     }
 
                     break;

@@ -144,7 +144,9 @@ namespace Renlerio.CalcEngine.Formulas.Parsing
         private FormulaNode CreateReference(ParseTreeNode node, bool isAggregateArgument)
         {
             FormulaNode formulaNode;
-            var tokenText = node.FindTokenAndGetText();
+            // XLParser splits a structured reference such as [Price] into several tokens, so its
+            // whole text is printed from the node.
+            var tokenText = node.ChildNodes[0].Term.Name == "StructuredReference" ? node.Print() : node.FindTokenAndGetText();
 
             // IF arrives as a reference term; its arguments are built without aggregate or type
             // hints.
