@@ -251,7 +251,7 @@ namespace Renlerio.CalcEngine.Formulas
             }
             
             var childExpressions = node.Children != null 
-                ? node.Children.Select(c => Compose(c, inputs, treeLevel + 1, lambdaParameterAction, c.IsAggregateFunction && c.IsAggregateArgument)) 
+                ? node.Children.Select(c => Compose(c, inputs, treeLevel + 1, lambdaParameterAction, node.IsAggregateFunction && c.IsAggregateArgument)) 
                 : Enumerable.Empty<Expression>();
 
             var expression = Expression.Call(
