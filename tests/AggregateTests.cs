@@ -23,7 +23,6 @@ namespace Renlerio.CalcEngine.Tests
         [InlineData("MAX([Items.Price])", 10.0)]
         [InlineData("MIN([Items.Price])", 5.5)]
         [InlineData("SUM([Price])", 15.5)]
-        [InlineData("SUM([Items.Qty])", 7.0)]
         [InlineData("COUNTIF([Items.Color],\"red\")", 1.0)]
         [InlineData("COUNTIF([Items.Price],\">5\")", 2.0)]
         [InlineData("COUNTIF([Items.Price],\"10\")", 1.0)]

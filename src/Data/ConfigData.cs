@@ -61,13 +61,20 @@ namespace Renlerio.CalcEngine.Data
                 return Array.Empty<T>();
             }
 
-            return category
-                .Select(s => s.Value.TryGetValue(path.PropertyKey, out var value)
-                    ? (true, ToType<T>(new SelectionPath(path.CategoryKey, s.Key, path.PropertyKey), value))
-                    : (useDefaultIfMissing, default(T)))
-                .Where(v => v.Item1)
-                .Select(v => v.Item2)
-                .ToArray();
+            var values = new List<T>();
+            foreach (var selection in category)
+            {
+                if (selection.Value.TryGetValue(path.PropertyKey, out var value))
+                {
+                    values.Add(ToType<T>(path.ForSelection(selection.Key), value));
+                }
+                else if (useDefaultIfMissing)
+                {
+                    values.Add(default);
+                }
+            }
+
+            return values.ToArray();
         }
 
         public IPropertyReference GetPropertyReference(SelectionPath path) => path.GetPropertyReference();

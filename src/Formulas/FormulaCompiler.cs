@@ -474,7 +474,7 @@ namespace Renlerio.CalcEngine.Formulas
                     // Sum, Average, Max and Min bind to their non-generic numeric overloads; Count
                     // is only generic, so it takes the element type of the composed set.
                     var elementType = node.Token == "COUNT"
-                        ? new[] { aggregatedExpression.Type.GetElementType() ?? aggregatedExpression.Type.GenericTypeArguments[0] }
+                        ? new[] { aggregatedExpression.Type.GetElementType() }
                         : aggregatedExpression.Type.GenericTypeArguments;
                     // The token is used directly as the Enumerable method name, so these case
                     // labels must match LINQ method names exactly.

@@ -20,7 +20,6 @@ namespace Renlerio.CalcEngine.Formulas
             Token = token;
             IsAggregateFunction = isAggregateFunction;
             IsAggregateArgument = isAggregateArgument;
-            Span = span;
             Children = new List<FormulaNode>(children);
         }
 
@@ -45,11 +44,6 @@ namespace Renlerio.CalcEngine.Formulas
         /// True for an argument whose whole set an aggregate function takes.
         /// </summary>
         public bool IsAggregateArgument { get; }
-
-        /// <summary>
-        /// Where the node stands in the formula text.
-        /// </summary>
-        public (int startIndex, int length) Span { get; }
 
         public List<FormulaNode> Children { get; }
 
