@@ -226,14 +226,11 @@ namespace Renlerio.CalcEngine.Data
 
         private static T ToType<T>(SelectionPath path, object value)
         {
-            if (value.Is(SpecialValue.RecalcRequired))
+            if (SpecialValueExtensions.TryParse(value, out var specialValue))
             {
-                throw new RecalcNeededException(path);
-            }
-
-            if (value.IsSpecial())
-            {
-                throw new SpecialValueException(path, SpecialValueExtensions.Parse(value));
+                throw specialValue == SpecialValue.RecalcRequired
+                    ? new RecalcNeededException(path)
+                    : new SpecialValueException(path, specialValue);
             }
 
             return value is T typed ? typed : (T)Convert.ChangeType(value, typeof(T));

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -38,10 +37,7 @@ namespace Renlerio.CalcEngine.SpecialValues
         /// <summary>
         /// The special value that a special value or its marker text stands for.
         /// </summary>
-        internal static SpecialValue Parse(object value) =>
-            TryParse(value, out var parsed) ? parsed : throw new ArgumentException($"\"{value}\" is not a special value.", nameof(value));
-
-        private static bool TryParse(object value, out SpecialValue specialValue)
+        internal static bool TryParse(object value, out SpecialValue specialValue)
         {
             switch (value)
             {
