@@ -94,8 +94,7 @@ namespace Renlerio.CalcEngine
 
             Spew.WriteLine(() => $"## CalculationEngine.Initialize - _isContextInitialized={_isContextInitialized}, (context == Context)={ReferenceEquals(context, Context)}");
             // Contexts are compared by reference, so an equal but distinct context object causes
-            // initialization to run again. _areFormulasInitialized is not reset in that case, so
-            // formulas for the new context are not loaded.
+            // initialization to run again.
             if (_isContextInitialized && ReferenceEquals(context, Context))
             {
                 Spew.WriteLine(() => "## CalculationEngine.Initialize - returning: false");
@@ -103,6 +102,7 @@ namespace Renlerio.CalcEngine
             }
 
             Context = context;
+            _areFormulasInitialized = false;
 
             if (lazyLoadFormulas == null)
             {

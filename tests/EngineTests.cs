@@ -47,6 +47,13 @@ namespace Renlerio.CalcEngine.Tests
             var data = Build.OrderData();
             engine.RecalculateAll(data);
             Assert.Equal(31.5, data["Order"][1]["Total"]);
+
+            var other = Build.Context("Price Qty LineTotal Discount Total");
+            other.Formulas.Add("LineTotal", Build.Formula("[Price]*[Qty]*3", "[Items.LineTotal]"));
+            Assert.True(engine.Initialize(other));
+            data = Build.OrderData();
+            engine.RecalculateAll(data);
+            Assert.Equal(60.0, data["Items"][1]["LineTotal"]);
         }
 
         [Fact]
