@@ -167,12 +167,17 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
           /// </summary>
           public static double Rate(double nper, double pmt, double pval, double fval, double type, double guess)
           {
-              double Balance(double r) => pval * Math.Pow(1 + r, nper) + ModPayment(pmt, r, (Int32)type) * (Math.Pow(1 + r, nper) - 1) / r + fval;
+              double Balance(double r)
+              {
+                  double p = Math.Pow(1 + r, nper);
+                  return pval * p + ModPayment(pmt, r, (Int32)type) * (p - 1) / r + fval;
+              }
               const double step = 1e-7;
               var rate = guess;
               for (var iteration = 0; iteration < 100; iteration++)
               {
-                  var next = rate - Balance(rate) * step / (Balance(rate + step) - Balance(rate));
+                  var balance = Balance(rate);
+                  var next = rate - balance * step / (Balance(rate + step) - balance);
                   if (Math.Abs(next - rate) < 1e-10)
                       return next;
                   rate = next;
