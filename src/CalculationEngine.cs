@@ -34,7 +34,7 @@ namespace Renlerio.CalcEngine
         private Dictionary<string, List<FormulaInfo>> _formulasDependentOnProperties;
 
         private bool _isContextInitialized;
-        private bool _areFormulasInitialized;
+        private volatile bool _areFormulasInitialized;
 
         private Func<FormulaRecordLookup> _loadFormulas;
 
@@ -143,11 +143,6 @@ namespace Renlerio.CalcEngine
                     return false;
                 }
 
-                // The flag is set before the formulas are loaded. If the load or the compile
-                // throws, the engine stays marked as initialized, and later calls return false
-                // without retrying.
-                _areFormulasInitialized = true;
-
                 Spew.WriteLine(() => "## InitializeFormulas - _loadFormulas()...");
                 var loadedFormulas = _loadFormulas();
                 if (loadedFormulas == null)
@@ -178,6 +173,10 @@ namespace Renlerio.CalcEngine
                             kvp => "\r\n##   " + kvp.Key + " -> " + string.Join(", ",
                                 kvp.Value.Select(
                                     v => v.Key + (v.IsForRuleFlag ? "[RuleFlag]" : string.Empty))))));
+
+                // The flag is set only once everything is built, so a load or compile that throws
+                // is retried on the next call, and no caller sees the structures half built.
+                _areFormulasInitialized = true;
             }
 
             Spew.WriteLine(GetInitializationSummaryLines());

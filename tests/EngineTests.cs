@@ -70,6 +70,14 @@ namespace Renlerio.CalcEngine.Tests
             Assert.True(engine.IsInitialized);
             Assert.Equal(1, loads);
             Assert.Equal(new[] { "LineTotal", "Total" }, engine.Context.Formulas.Keys);
+
+            var failing = Build.Engine();
+            var attempts = 0;
+            failing.Initialize(Build.Context("Price Qty LineTotal"), () => ++attempts == 1 ? throw new InvalidOperationException("load failed") : Build.OrderContext().Formulas);
+            Assert.Throws<InvalidOperationException>(() => failing.InitializeFormulas());
+            Assert.False(failing.IsInitialized);
+            Assert.True(failing.InitializeFormulas());
+            Assert.True(failing.IsInitialized);
         }
 
         [Fact]
@@ -197,6 +205,8 @@ namespace Renlerio.CalcEngine.Tests
             var context = Build.OrderContext();
             context.Formulas.Add("Debug", new FormulaRecord { Code = "IF([Price]>6,[Price]*2,0)", IsDebug = true });
             context.Formulas["Debug"].BoundProperties.Add(new PropertyBinding { PropRef = new PropertyReference("[Items.Debug]") });
+            context.Formulas.Add("Copy", new FormulaRecord { Code = "[Price]", IsDebug = true });
+            context.Formulas["Copy"].BoundProperties.Add(new PropertyBinding { PropRef = new PropertyReference("[Items.Copy]") });
             var engine = InitializedEngine(context);
             var data = Build.OrderData();
             var instrumenter = new CalculationInstrumenter();
@@ -214,6 +224,7 @@ namespace Renlerio.CalcEngine.Tests
             var notTaken = firstPass.Single(t => t.SelectionPath.ToString() == "Items/2/Debug").DiagnosticTree.Root;
             Assert.Same(DiagnosticFormulaNode.NullNode, notTaken.Children[1]);
             Assert.Equal("0", notTaken.Children[2].Token);
+            Assert.Equal("[Price]", firstPass.First(t => t.FormulaKey == "Copy").DiagnosticTree.Root.Token);
 
             instrumenter = new CalculationInstrumenter();
             engine.ApplyChanges(data, new ConfigData { ["Items"] = new CategoryData { [1] = Build.Selection(("Qty", 3.0)) } }, instrumenter);

@@ -99,6 +99,11 @@ namespace Renlerio.CalcEngine.Diagnostics
             }
             else if (_currentNodes.Count > 0)
                 _currentNodes.Peek().Add (node);
+            else                                                    // A lone token is the root
+            {
+                _currentNodes.Push(new List<DiagnosticFormulaNode> { node });
+                DiagnosticTree.Root = node;
+            }
         }
 
         #endregion
