@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Renlerio.CalcEngine.Data;
 using Renlerio.CalcEngine.Diagnostics;
 using Xunit;
@@ -46,6 +47,21 @@ namespace Renlerio.CalcEngine.Tests
         {
             Assert.Equal(expected, Run(formula, out var actualDependencies, path));
             Assert.Equal(dependencies, actualDependencies);
+        }
+
+        [Fact]
+        public void A_decimal_constant_reads_the_same_in_a_culture_with_a_decimal_comma()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(7.0, Run("3.5*2"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -41,6 +41,7 @@ namespace Renlerio.CalcEngine.Tests
         {
             Assert.Equal("SUM(0.5)", FormulaParser.Normalize("SUM  (  .5)"));
             Assert.Equal("1.5+[A]", FormulaParser.Normalize("1.5+[A]"));
+            Assert.Equal("[Items.2nd]&\"v.2\"", FormulaParser.Normalize("[Items.2nd]&\"v.2\""));
             Assert.Throws<ArgumentNullException>(() => Build.Parser().Parse("  "));
         }
 

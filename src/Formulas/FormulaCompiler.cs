@@ -301,9 +301,9 @@ namespace Renlerio.CalcEngine.Formulas
 
             if (node.ValueType == typeof(int))
             {
-                // Integer, long, double and bool constants use the current-culture Parse
-                // overloads; text the parser accepted but the culture cannot read throws
-                // FormatException while compiling.
+                // Integer, long and bool constants use the current-culture Parse overloads; a
+                // double constant is read as the formula writes it, with a decimal dot, in any
+                // culture.
                 expression = Expression.Constant(int.Parse(node.Token));
             }
             else if (node.ValueType == typeof(long))
@@ -312,7 +312,7 @@ namespace Renlerio.CalcEngine.Formulas
             }
             else if (node.ValueType == typeof(double))
             {
-                expression = Expression.Constant(double.Parse(node.Token));
+                expression = Expression.Constant(double.Parse(node.Token, CultureInfo.InvariantCulture));
             }
             else if (node.ValueType == typeof(bool))
             {

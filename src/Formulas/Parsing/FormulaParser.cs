@@ -42,13 +42,13 @@ namespace Renlerio.CalcEngine.Formulas.Parsing
                 throw new ArgumentNullException(nameof(formula));
             }
 
-            // Runs innermost first: runs of two or more whitespace characters become one space,
-            // space before "(" after a letter is dropped, space after "(" is dropped, and a
-            // leading "." gets a zero, e.g. "SUM  (  .5)" becomes "SUM(0.5)".
+            // Runs innermost first: runs of two or more whitespace characters outside quoted text
+            // become one space, space before "(" after a letter is dropped, space after "(" is
+            // dropped, and a leading "." gets a zero, e.g. "SUM  (  .5)" becomes "SUM(0.5)".
             return FloatingNumberRegex.Replace(
                 ParenthesisSpacingRegex.Replace(
                     FunctionSpacingRegex.Replace(
-                        WhitespaceRegex.Replace(formula, " "), "${Letter}("), "("), "${Preceding}0.${Decimal}");
+                        WhitespaceRegex.Replace(formula, m => m.Groups["Text"].Success ? m.Value : " "), "${Letter}("), "("), "${Preceding}0.${Decimal}");
         }
 
         #endregion
@@ -419,7 +419,7 @@ namespace Renlerio.CalcEngine.Formulas.Parsing
 
         #region private R e g e x   M E M B E R S
 
-        private static readonly Regex WhitespaceRegex = new Regex(@"\s{2,}",
+        private static readonly Regex WhitespaceRegex = new Regex(@"(?<Text>""[^""]*"")|\s{2,}",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         private static readonly Regex FunctionSpacingRegex = new Regex(@"(?<Letter>[A-Z])\s+\(",
@@ -429,10 +429,10 @@ namespace Renlerio.CalcEngine.Formulas.Parsing
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// \D|^ keeps digits before the dot out, so "1.5" is untouched while "(.5" and ".5" gain a
-        /// zero.
+        /// \W|^ keeps digits and letters before the dot out, so "1.5" and "[Items.2nd]" are untouched
+        /// while "(.5" and ".5" gain a zero.
         /// </summary>
-        private static readonly Regex FloatingNumberRegex = new Regex(@"(?<Preceding>\D|^)\.(?<Decimal>\d)",
+        private static readonly Regex FloatingNumberRegex = new Regex(@"(?<Preceding>\W|^)\.(?<Decimal>\d)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         #endregion // private REGEX
