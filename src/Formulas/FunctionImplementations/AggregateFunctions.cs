@@ -57,7 +57,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     public static double Index(double[] propertyValues, double param2, double selectionIndex)
     {
       var index = (int)Truncate(selectionIndex);
-      if (!index.IsInRange(0, propertyValues.Length))
+      if (!index.IsInRange(0, propertyValues.Length) || propertyValues.Length == 0)
       {
         throw new FunctionArgumentIndexOutOfRangeException(nameof(Index), index, (0, propertyValues.Length));
       }
@@ -73,7 +73,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     public static string Index(string[] propertyValues, double param2, double selectionIndex)
     {
       var index = (int)Truncate(selectionIndex);
-      if (!index.IsInRange(0, propertyValues.Length))
+      if (!index.IsInRange(0, propertyValues.Length) || propertyValues.Length == 0)
       {
         throw new FunctionArgumentIndexOutOfRangeException(nameof(Index), index, (0, propertyValues.Length));
       }

@@ -30,7 +30,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
 
     /// <summary>
     /// Truncates toward zero before multiplying, so 5.7 gives 5! = 120, and both 0 and values
-    /// between 0 and 1 give 1. Negative input is rejected. The product is held in a long.
+    /// between 0 and 1 give 1. Negative input is rejected. The product is held in a double.
     /// </summary>
     internal static double FactImpl(double value)
     {
@@ -39,7 +39,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
       // throwing.
       if (intValue < 0) throw new ArgumentException(string.Format("Argument must be non-negative:  {0}.", value), nameof(value));
       if (intValue == 0) return 1;
-      var product = 1L;
+      var product = 1d;
       for (; intValue > 1; intValue--)
       {
         product *= intValue;

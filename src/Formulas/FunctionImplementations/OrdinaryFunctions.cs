@@ -69,9 +69,10 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
           public static double Fv (double rate, double numper, double paymt) => Fv(rate, numper, paymt, 0, 0);
           /// <summary>
           /// Interest for period per is the balance after per - 1 periods times the rate; the
-          /// balance is rounded before the multiplication.
+          /// balance is rounded before the multiplication. With payments at period start (type 1)
+          /// the first period has no interest and the others are discounted by one period.
           /// </summary>
-          public static double Ipmt(double rate, double per, double nper, double pval, double fval, double type) => RoundToNearestCent(Fv(rate, per - 1, Pmt(rate, nper, pval, fval, type), pval, type) * rate);
+          public static double Ipmt(double rate, double per, double nper, double pval, double fval, double type) => (Int32)type == 1 && per == 1 ? 0 : RoundToNearestCent(Fv(rate, per - 1, Pmt(rate, nper, pval, fval, type), pval, type) * rate / ((Int32)type == 1 ? 1 + rate : 1));
           public static double Ipmt(double rate, double per, double nper, double pval, double fval) => Ipmt(rate, per, nper, pval, fval, 0);
           public static double Ipmt(double rate, double per, double nper, double pval) => Ipmt(rate, per, nper, pval, 0, 0);
 
@@ -200,11 +201,11 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
                   double currentDepreciationCharge = decline * factor;
 
                   // When a declining-balance charge would drop the book value below salvage, it
-                  // switches to straight-line over the remaining periods unless switchnot is set.
+                  // switches to straight-line over the remaining life unless switchnot is set.
                   if ((decline - currentDepreciationCharge) < salvage)
                   {
                       if (!switchnot)
-                          currentDepreciationCharge = (cost - curdepreciation - salvage) / (((Int32)end) - period);
+                          currentDepreciationCharge = (cost - curdepreciation - salvage) / (life - period);
                   }
 
                   if (period >= (Int32)start)
@@ -240,7 +241,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
         public static double Acos (double value) => Math.Acos(value);
         public static double Asin (double value) => Math.Asin(value);
         public static double Atan (double value) => Math.Atan(value);
-        public static double Atan2 (double x, double y) => Math.Atan2(x,y);
+        public static double Atan2 (double x, double y) => Math.Atan2(y,x);
         /// <summary>
         /// A signif of zero divides by zero and yields NaN.
         /// </summary>
@@ -264,10 +265,10 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
         public static double Log (double number) => Math.Log10(number);
         public static double Log10 (double number) => Math.Log10(number);
         /// <summary>
-        /// The result takes the divisor's sign, e.g. Mod(-3, 2) gives 1, unlike C#'s % which gives
+        /// The result takes the divisor's sign, e.g. Mod(-1, 3) gives 2, unlike C#'s % which gives
         /// -1.
         /// </summary>
-        public static double Mod(double dividend, double divisor) => MathExtended.CopySign(dividend % divisor, divisor);
+        public static double Mod(double dividend, double divisor) => (dividend % divisor + divisor) % divisor;
         public static double Pi () => Math.PI;
         /// <summary>
         /// Rounds away from zero to an odd integer, e.g. 2 gives 3 and -2 gives -3.
