@@ -33,7 +33,7 @@ namespace Renlerio.CalcEngine
 
         /// <summary>
         /// A random value: a number from 1 to 10 with two decimals for double and decimal, else a
-        /// whole number from 1 to 9.
+        /// whole number from 1 to 9, as text for string.
         /// </summary>
         object GenerateValue(Type type);
     }

@@ -105,6 +105,11 @@ namespace Renlerio.CalcEngine
             }
 
             // The upper bound of Random.Next is exclusive, so whole values run from 1 to 9.
+            if (type == typeof(string))
+            {
+                return this._random.Next(NumberMinValue, NumberMaxValue).ToString();
+            }
+
             return this._random.Next(NumberMinValue, NumberMaxValue);
         }
 

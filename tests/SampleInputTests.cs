@@ -31,7 +31,7 @@ namespace Renlerio.CalcEngine.Tests
             Assert.Equal(new[] { "Price" }, items[2].Keys);
             Assert.Equal("Items/1/Price", inputs.SelectionPath.ToString());
             var formula = provider.GetRequiredService<IFormulaCompiler>().Compile(Formula, inputs.Context);
-            var expected = (double)items[1]["Price"] + (double)items[2]["Price"] + (double)items[1]["Qty"] * (int)items[1]["ProductId"];
+            var expected = (double)items[1]["Price"] + (double)items[2]["Price"] + (double)items[1]["Qty"] * double.Parse((string)items[1]["ProductId"]);
             Assert.Equal(expected, (double)formula.Method(inputs.Data, inputs.SelectionPath, NullFormulaInstumenter.Instance), 9);
         }
 
