@@ -505,15 +505,15 @@ namespace Renlerio.CalcEngine
         private IDictionary<string, string> GetFormulasPerCatProp(FormulaRecordLookup loadedFormulas)
         {
             var formulasPerCatProp = new Dictionary<string, string>();
-            var counter1 = 0;
+            var formulaCounter = 0;
             foreach (var loadedFormula in loadedFormulas)
             {
-                Spew.WriteLine(() => $"=== loadedFormulas kvp {++counter1,2} of {loadedFormulas.Count,2}:  {loadedFormula.Key} -> {loadedFormula.Value?.Code ?? "(null)"}");
+                Spew.WriteLine(() => $"=== loadedFormulas kvp {++formulaCounter,2} of {loadedFormulas.Count,2}:  {loadedFormula.Key} -> {loadedFormula.Value?.Code ?? "(null)"}");
 
-                var counter = 0;
+                var bindingCounter = 0;
                 foreach (var propertyBinding in loadedFormula.Value.BoundProperties)
                 {
-                    Spew.WriteLine(() => $"===      propertyBinding {++counter,2} of {loadedFormula.Value.BoundProperties.Count,2}:  {propertyBinding.PropRef}");
+                    Spew.WriteLine(() => $"===      propertyBinding {++bindingCounter,2} of {loadedFormula.Value.BoundProperties.Count,2}:  {propertyBinding.PropRef}");
 
                     // Dictionary.Add throws when two formulas bind the same property reference, so
                     // each bound property may have only one source formula.

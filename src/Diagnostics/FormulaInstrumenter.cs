@@ -115,7 +115,7 @@ namespace Renlerio.CalcEngine.Diagnostics
 
         #endregion
 
-        #region Temp-ideally-remove
+        #region Formatting
 
         internal static string FormatValue<T>(object val)
         {

@@ -54,7 +54,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     /// Selects an element using a one-based index. Both 0 and 1 select the first element. The
     /// fraction is truncated toward zero, so 2.9 selects the second element.
     /// </summary>
-    public static double Index(double[] propertyValues, double param2, double selectionIndex)
+    public static double Index(double[] propertyValues, double rowNumber, double selectionIndex)
     {
       var index = (int)Truncate(selectionIndex);
       if (!index.IsInRange(0, propertyValues.Length) || propertyValues.Length == 0)
@@ -70,7 +70,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     /// Text overload with the same selection rules as the numeric Index: one-based, 0 treated as 1,
     /// and the fraction truncated.
     /// </summary>
-    public static string Index(string[] propertyValues, double param2, double selectionIndex)
+    public static string Index(string[] propertyValues, double rowNumber, double selectionIndex)
     {
       var index = (int)Truncate(selectionIndex);
       if (!index.IsInRange(0, propertyValues.Length) || propertyValues.Length == 0)

@@ -69,7 +69,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     internal static string TrimImpl(this string s)
     {
       if (s == null) throw new ArgumentNullException(nameof(s));
-      return new string(cs(s.Trim()).ToArray());
+      return new string(CollapseSpaces(s.Trim()).ToArray());
     }
 
     /// <summary>
@@ -177,7 +177,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
     /// Drops each space that follows another space, keeping the first one of every run. Other
     /// whitespace characters pass through unchanged.
     /// </summary>
-    internal static IEnumerable<char> cs(string str)
+    internal static IEnumerable<char> CollapseSpaces(string str)
     {
       var wasLastCharSpace = false;
       foreach (var c in str)

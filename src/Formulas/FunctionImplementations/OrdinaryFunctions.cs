@@ -122,11 +122,11 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
                       return Pmt(rate.Value, nper.Value, pval.Value);
                   default:
                       throw new ArgumentException("Missing one or more required arguments:  " + ShowMissingRequiredArgs(
-                                                                                              ("rate", rate, isRequired: true),
-                                                                                              ("nper", nper, isRequired: true),
-                                                                                              ("pval", pval, isRequired: true),
-                                                                                              ("fval", fval, isRequired: false),
-                                                                                              ("type", type, isRequired: false)
+                                                                                              ("rate", rate, IsRequired: true),
+                                                                                              ("nper", nper, IsRequired: true),
+                                                                                              ("pval", pval, IsRequired: true),
+                                                                                              ("fval", fval, IsRequired: false),
+                                                                                              ("type", type, IsRequired: false)
                                                                                           ));
               }
 

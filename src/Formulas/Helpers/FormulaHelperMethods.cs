@@ -15,15 +15,15 @@ namespace Renlerio.CalcEngine.Formulas.Helpers
             return EvaluateConditionNumeric;
         }
 
-        private static readonly MethodInfo EvaluateConditionBoolean = typeof(FormulaHelperMethods2).GetMethod("EvaluateCondition", new[] { typeof(bool) });
-        private static readonly MethodInfo EvaluateConditionNumeric = typeof(FormulaHelperMethods2).GetMethod("EvaluateCondition", new[] { typeof(double) });
+        private static readonly MethodInfo EvaluateConditionBoolean = typeof(FormulaHelperImplementations).GetMethod("EvaluateCondition", new[] { typeof(bool) });
+        private static readonly MethodInfo EvaluateConditionNumeric = typeof(FormulaHelperImplementations).GetMethod("EvaluateCondition", new[] { typeof(double) });
     }
 
     /// <summary>
     /// Holds the overloads looked up by name in FormulaHelperMethods; renaming them leaves those
     /// fields null.
     /// </summary>
-    internal static class FormulaHelperMethods2
+    internal static class FormulaHelperImplementations
     {
         public static bool EvaluateCondition(bool value) => value;
         /// <summary>
