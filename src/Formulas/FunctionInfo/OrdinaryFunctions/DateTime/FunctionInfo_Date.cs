@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name DATE to the method Date in DateTimeFunctions; the method is resolved by
+  /// Maps the formula name DATE to the method Date in OrdinaryFunctions; the method is resolved by
   /// this string, so renaming the method without updating it breaks every formula that uses DATE.
   /// </summary>
   internal class FunctionInfo_Date : OrdinaryFunctionInfoBase
@@ -19,7 +19,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "DATE";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name DATEVALUE to the method Datevalue in DateTimeFunctions; the method is
+  /// Maps the formula name DATEVALUE to the method Datevalue in OrdinaryFunctions; the method is
   /// resolved by this string, so its spelling and casing must match the method exactly.
   /// </summary>
   internal class FunctionInfo_Datevalue : OrdinaryFunctionInfoBase
@@ -18,7 +18,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "DATEVALUE";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

@@ -4,7 +4,7 @@ using System;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name MINUTE to the method Minute in DateTimeFunctions; the method is resolved
+  /// Maps the formula name MINUTE to the method Minute in OrdinaryFunctions; the method is resolved
   /// by this string, so both names must change together.
   /// </summary>
   internal class FunctionInfo_Minute : OrdinaryFunctionInfoBase
@@ -17,7 +17,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "MINUTE";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

@@ -3,7 +3,7 @@ using System;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name MONTH to the method Month in DateTimeFunctions; the method is resolved
+  /// Maps the formula name MONTH to the method Month in OrdinaryFunctions; the method is resolved
   /// by this string, so both names must change together.
   /// </summary>
   internal class FunctionInfo_Month : OrdinaryFunctionInfoBase
@@ -16,7 +16,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "MONTH";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

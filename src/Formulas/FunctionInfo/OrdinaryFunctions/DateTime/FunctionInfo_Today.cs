@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name TODAY to the method Today in DateTimeFunctions; the method is resolved
+  /// Maps the formula name TODAY to the method Today in OrdinaryFunctions; the method is resolved
   /// by this string, so renaming the method without updating it breaks every formula that uses
   /// TODAY.
   /// </summary>
@@ -19,7 +19,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "TODAY";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

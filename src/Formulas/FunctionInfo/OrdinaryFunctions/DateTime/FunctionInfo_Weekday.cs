@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
 {
   /// <summary>
-  /// Maps the formula name WEEKDAY to the method Weekday in DateTimeFunctions, which the numbering
+  /// Maps the formula name WEEKDAY to the method Weekday in OrdinaryFunctions, which the numbering
   /// helpers in OrdinaryFunctionHelpers support; the method is resolved by this string.
   /// </summary>
   internal class FunctionInfo_Weekday : OrdinaryFunctionInfoBase
@@ -18,7 +18,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.DateTime
     internal override string Name => "WEEKDAY";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.DateTimeFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

@@ -1,7 +1,7 @@
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Financial
 {
   /// <summary>
-  /// Maps the formula name PV to the method Pv in FinancialFunctions; the method is found by this
+  /// Maps the formula name PV to the method Pv in OrdinaryFunctions; the method is found by this
   /// string, so both names must change together.
   /// </summary>
   internal class FunctionInfo_Pv : OrdinaryFunctionInfoBase
@@ -14,7 +14,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Financial
     internal override string Name => "PV";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.FinancialFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

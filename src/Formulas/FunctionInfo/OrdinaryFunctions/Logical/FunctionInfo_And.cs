@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
 {
   /// <summary>
-  /// Maps the formula name AND to the method And in LogicalFunctions; the method is looked up by
+  /// Maps the formula name AND to the method And in OrdinaryFunctions; the method is looked up by
   /// this string, so renaming either side breaks the link.
   /// </summary>
   internal class FunctionInfo_And : OrdinaryFunctionInfoBase
@@ -18,7 +18,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
     internal override string Name => "AND";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.LogicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

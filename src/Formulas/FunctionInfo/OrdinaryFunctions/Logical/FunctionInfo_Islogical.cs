@@ -4,7 +4,7 @@ using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
 {
   /// <summary>
-  /// Maps the formula name ISLOGICAL to the method Islogical in LogicalFunctions; the casing of the
+  /// Maps the formula name ISLOGICAL to the method Islogical in OrdinaryFunctions; the casing of the
   /// method name must match this string exactly, or the lookup fails.
   /// </summary>
   internal class FunctionInfo_Islogical : OrdinaryFunctionInfoBase
@@ -17,7 +17,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
     internal override string Name => "ISLOGICAL";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.LogicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

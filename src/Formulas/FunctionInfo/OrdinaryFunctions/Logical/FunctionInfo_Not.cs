@@ -1,7 +1,7 @@
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
 {
   /// <summary>
-  /// Maps the formula name NOT to the method Not in LogicalFunctions; the method is found by this
+  /// Maps the formula name NOT to the method Not in OrdinaryFunctions; the method is found by this
   /// string, so both names must change together.
   /// </summary>
   internal class FunctionInfo_Not : OrdinaryFunctionInfoBase
@@ -14,7 +14,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Logical
     internal override string Name => "NOT";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.LogicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

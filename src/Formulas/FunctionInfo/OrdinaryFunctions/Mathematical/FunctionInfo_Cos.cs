@@ -1,7 +1,7 @@
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematical
 {
   /// <summary>
-  /// Maps the formula name COS to the method Cos in MathematicalFunctions; the two names are
+  /// Maps the formula name COS to the method Cos in OrdinaryFunctions; the two names are
   /// matched by string, so renaming either one breaks the lookup.
   /// </summary>
   internal class FunctionInfo_Cos : OrdinaryFunctionInfoBase
@@ -14,7 +14,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematic
     internal override string Name => "COS";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.MathematicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

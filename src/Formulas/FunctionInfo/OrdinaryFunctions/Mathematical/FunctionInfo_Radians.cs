@@ -4,7 +4,7 @@ using Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions;
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematical
 {
   /// <summary>
-  /// Maps the formula name RADIANS to the method Radians in MathematicalFunctions; the method is
+  /// Maps the formula name RADIANS to the method Radians in OrdinaryFunctions; the method is
   /// looked up by name, so a rename on either side breaks the link.
   /// </summary>
   internal class FunctionInfo_Radians : OrdinaryFunctionInfoBase
@@ -17,7 +17,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematic
     internal override string Name => "RADIANS";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.MathematicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>

@@ -1,7 +1,7 @@
 namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematical
 {
   /// <summary>
-  /// Maps the formula name SINH to the method Sinh in MathematicalFunctions; the method is found by
+  /// Maps the formula name SINH to the method Sinh in OrdinaryFunctions; the method is found by
   /// this string, so both names must change together.
   /// </summary>
   internal class FunctionInfo_Sinh : OrdinaryFunctionInfoBase
@@ -14,7 +14,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionInfo.OrdinaryFunctions.Mathematic
     internal override string Name => "SINH";
 
     /// <summary>
-    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions.MathematicalFunctions"/>
+    /// Gets the name of the method in <see cref="Renlerio.CalcEngine.Formulas.FunctionImplementations.OrdinaryFunctions"/>
     /// that implements the function.
     /// </summary>
     /// <value>The name of the implementation method.</value>
