@@ -66,8 +66,7 @@ namespace Renlerio.CalcEngine
 
         public static List<SelectionPath> ResolveSelectionPathsForFormula(ConfigData data, SelectionPath contextPath, FormulaInfo formulaInfo)
         {
-            var paths = formulaInfo.PropertyReferences.Select(p => data.ResolvePath(contextPath, p)).ToList();
-            return paths;
+            return formulaInfo.PropertyReferences.Select(p => data.ResolvePath(contextPath, p)).ToList();
         }
 
         /// <summary>
@@ -329,16 +328,14 @@ namespace Renlerio.CalcEngine
         {
             AssertInitialized();
 
-            var prioritizedFormulaRuns = PrioritizeFormulaRuns(data, changedPath).Select(r => r.SelectionPath).DistinctBy(s => s.ToString()).ToList();
-            return prioritizedFormulaRuns;
+            return PrioritizeFormulaRuns(data, changedPath).Select(r => r.SelectionPath).DistinctBy(s => s.ToString()).ToList();
         }
 
         public List<SelectionPath> GetAffectedSelectionPaths(ConfigData data, IEnumerable<SelectionPath> changedPaths)
         {
             AssertInitialized();
 
-            var prioritizedFormulaRuns = PrioritizeFormulaRuns(data, changedPaths).Select(r => r.SelectionPath).DistinctBy(s => s.ToString()).ToList();
-            return prioritizedFormulaRuns;
+            return PrioritizeFormulaRuns(data, changedPaths).Select(r => r.SelectionPath).DistinctBy(s => s.ToString()).ToList();
         }
 
         /// <summary>
@@ -408,13 +405,10 @@ namespace Renlerio.CalcEngine
 
         private static Dictionary<string, List<FormulaInfo>> BuildFormulasDependentOnProperties(IEnumerable<FormulaInfo> formulas)
         {
-            var formulasPerPropRefKeyDictionary =
-                formulas
+            return formulas
                 .SelectMany(f => f.PropertyReferences.Select(p => new { PropertyReferenceKey = p.ToString(), Formula = f }))
                 .GroupBy(x => x.PropertyReferenceKey)
                 .ToDictionary(x => x.Key, x => x.Select(p => p.Formula).ToList());
-
-            return formulasPerPropRefKeyDictionary;
         }
 
         private static IEnumerable<PropertyBinding> GetAffectedBoundProperties(SelectionPath changedPath, FormulaRecord formulaRecord, bool isRelative)
@@ -632,13 +626,10 @@ namespace Renlerio.CalcEngine
         {
             var formulaInfoLookup = formulas.ToDictionary(f => f.Key, f => f, StringComparer.OrdinalIgnoreCase);
 
-            var propertiesBoundToFormulasDictionary =
-                formulaLookup
+            return formulaLookup
                 .SelectMany(f => f.Value.BoundProperties.Select(p => new { PropertyKey = p.ToString(), Formula = GetFormulaInfo(f.Key, formulaInfoLookup) }).Where(x => x.Formula != null))
                 .GroupBy(x => x.PropertyKey)
                 .ToDictionary(x => x.Key, x => x.Select(p => p.Formula).ToList(), StringComparer.OrdinalIgnoreCase);
-
-            return propertiesBoundToFormulasDictionary;
         }
 
         private FormulaInfo GetFormulaInfo(string formulaKey, IReadOnlyDictionary<string, FormulaInfo> formulaInfoLookup)
@@ -876,9 +867,7 @@ namespace Renlerio.CalcEngine
             
             // Get unique formula IDs of both relative and absolute references:
 
-            var affectedFormulaList = relativeFormulaBoundProperties.Union(absoluteFormulaBoundProperties);
-
-            return affectedFormulaList;
+            return relativeFormulaBoundProperties.Union(absoluteFormulaBoundProperties);
         }
 
         private IEnumerable<FormulaRun> ListBoundPropertyFormulaRuns(

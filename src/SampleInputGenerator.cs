@@ -197,11 +197,10 @@ namespace Renlerio.CalcEngine
             var internalData = new ConfigData();
             var bestPropertyReference = GetBestPropertyReference(properties);
             var defaultCategoryKey = GetCategoryKeyOrDefault(bestPropertyReference);
-            PropertyContext propertyContext = default;
 
             foreach (var p in properties)
             {
-                var hasProperty = context.TryGetProperty(p, out propertyContext);
+                var hasProperty = context.TryGetProperty(p, out var propertyContext);
                 // Properties the context does not know get whole-number values.
                 var valueType = hasProperty ? propertyContext.Type : typeof(int);
 

@@ -67,7 +67,7 @@ namespace Renlerio.CalcEngine.Diagnostics
             bool ResultToBool (Object result) => result switch
             {
                 Boolean    b               => b,
-                Double     d when d. IsNearZero() => false,
+                Double     d when d.IsNearZero() => false,
                 Double     d               => true,
                 _                          => (Boolean)result
             };

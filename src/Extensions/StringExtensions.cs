@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace Renlerio.CalcEngine.Extensions
 {
@@ -14,7 +13,7 @@ namespace Renlerio.CalcEngine.Extensions
             for (Int32 i = 0; i < count; i++)
                 for (Int32 j = 0; j < l; j++)
                     chars[iter++] = s[j];
-            return new String(chars.ToArray());
+            return new String(chars);
         }
     }
 }

@@ -152,11 +152,9 @@ namespace Renlerio.CalcEngine.Formulas
 
             Spew.WriteLine(() => lambda.ToReadableString());
 
-            var compiledFormula = lambda.Compile();
-
             return new FormulaInfo
             {
-                Method = compiledFormula,
+                Method = lambda.Compile(),
                 PropertyReferences = inputs.Dependencies,
                 IsForRuleFlag = ruleFlagIds.HasValue,
                 IsDebug = isDebug
@@ -344,22 +342,18 @@ namespace Renlerio.CalcEngine.Formulas
                     ? propertyReference
                     : propertyReference.ForRuleFlag(inputs.RuleFlagIds.Value.ruleFlagId);
 
-            // The context lookup always uses the unmapped reference, while the selection path call
-            // and the dependency list use the mapped one.
-            var actualPropertyKey = propertyReference;
-            var propertyReferenceForDependencies = propertyReferenceMappedForRuleFlag;
-
             var selectionless = Expression.Call(inputs.SelectionPath, FormulaMethods.SelectionPathFor,
                 Expression.Constant(propertyReferenceMappedForRuleFlag.CategoryKey, typeof(string)),
                 Expression.Constant(propertyReferenceMappedForRuleFlag.PropertyKey, typeof(string)),
                 Expression.Constant(propertyReferenceMappedForRuleFlag.IsInAggregateContext, typeof(bool)));
             
             // An undefined property only logs a warning and compilation goes on with an
-            // object-typed read.
-            if (!inputs.Context.TryGetProperty(actualPropertyKey, out var propertyContext))
+            // object-typed read. The context lookup uses the unmapped reference, while the
+            // selection path call and the dependency list use the mapped one.
+            if (!inputs.Context.TryGetProperty(propertyReference, out var propertyContext))
             {
                 if (_logger.IsEnabled(LogLevel.Warning))
-                    _logger.LogWarning($"Property \"{actualPropertyKey.PropertyKey}\" was not defined in context, in formula \"{inputs.FormulaKey}\".");
+                    _logger.LogWarning($"Property \"{propertyReference.PropertyKey}\" was not defined in context, in formula \"{inputs.FormulaKey}\".");
             }
 
             Expression methodCall;
@@ -383,9 +377,9 @@ namespace Renlerio.CalcEngine.Formulas
             // Dependencies stay unique by value equality, so a property used twice in one formula
             // is recorded once; the check is linear, which is fine for the short lists a formula
             // produces.
-            if (inputs.Dependencies.All(d => !d.Equals(propertyReferenceForDependencies)))
+            if (inputs.Dependencies.All(d => !d.Equals(propertyReferenceMappedForRuleFlag)))
             {
-                inputs.Dependencies.Add(propertyReferenceForDependencies);
+                inputs.Dependencies.Add(propertyReferenceMappedForRuleFlag);
             }
 
             return Instrument(node, methodCall, inputs, treeLevel);
@@ -405,7 +399,7 @@ namespace Renlerio.CalcEngine.Formulas
                 var children = (node.Children ?? Enumerable.Empty<FormulaNode>());
                 // When any argument is empty, every argument is wrapped in Optional so the
                 // function receives a uniform signature; otherwise plain types are passed through.
-                var p = Enumerable.Any(children, c => c.NodeType == FormulaNodeType.EmptyArgument)
+                var p = children.Any(c => c.NodeType == FormulaNodeType.EmptyArgument)
                               ? children
                                   .Select(c => Compose(c, inputs, treeLevel + 1, lambdaParameterAction))
                                   .Select(AsOptional)

@@ -75,10 +75,8 @@ namespace Renlerio.CalcEngine.Formulas
             var objEnumerable = Expression.Call(typeof(Enumerable), nameof(Enumerable.Cast), new[] {typeof(object)},
                 typedEnumerable);
 
-            var returnValue = Expression.Call(typeof(Enumerable), nameof(Enumerable.ToArray), new[] {typeof(object)},
+            return Expression.Call(typeof(Enumerable), nameof(Enumerable.ToArray), new[] {typeof(object)},
                 objEnumerable);
-
-            return returnValue;
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace Renlerio.CalcEngine.Formulas.FunctionImplementations
               // Index gives each flag its position, which becomes its bit number; the reversal in
               // GetHasValueBits makes the first argument the high bit.
               static uint GetBitsForBools(IEnumerable<bool> bools) =>
-                            bools.Index().Aggregate((uint)0, (acc, boolVal) => boolVal.Value ? acc | (1u << boolVal.Key) : acc);
+                            bools.Index().Aggregate(0u, (acc, boolVal) => boolVal.Value ? acc | (1u << boolVal.Key) : acc);
           }
 
           /// <summary>
