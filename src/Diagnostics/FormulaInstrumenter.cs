@@ -1,6 +1,7 @@
 using Renlerio.CalcEngine.Data;
 using Renlerio.CalcEngine.Extensions;
 using Renlerio.CalcEngine.Formulas.Helpers;
+using Renlerio.CalcEngine.Formulas.Parsing.Indexes;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -80,8 +81,8 @@ namespace Renlerio.CalcEngine.Diagnostics
                 DiagnosticTree.Root = node;
 
                 // Special case
-                if ((node.Token.ToUpperInvariant() == "IF") && !ResultToBool (node.Children[0].Result))
-                    node.Children.Insert(1, DiagnosticFormulaNode.NullNode);
+                if ((node.Token.ToUpperInvariant() == "IF") && !ResultToBool (node.Children[TreeIndexes.IfStatement.Condition].Result))
+                    node.Children.Insert(TreeIndexes.IfStatement.TrueValue, DiagnosticFormulaNode.NullNode);
 
                 if (!_currentNodes.Any())       // Sibling of root
                     _currentNodes.Push(new List<DiagnosticFormulaNode> { node });

@@ -12,6 +12,7 @@ using Renlerio.CalcEngine.Diagnostics;
 using Renlerio.CalcEngine.Formulas.FunctionInfo;
 using Renlerio.CalcEngine.Formulas.Helpers;
 using Renlerio.CalcEngine.Formulas.Parsing;
+using Renlerio.CalcEngine.Formulas.Parsing.Indexes;
 using Microsoft.Extensions.Logging;
 using static Renlerio.CalcEngine.Formulas.FormulaTypeManager;
 // ReSharper disable PossibleMultipleEnumeration
@@ -217,13 +218,13 @@ namespace Renlerio.CalcEngine.Formulas
 
                 // Only the two branches are cast to match, because Expression.Condition needs
                 // equal branch types; the condition goes through EvaluateCondition instead.
-                CastTypesToMatch(p, 1, 2);
+                CastTypesToMatch(p, TreeIndexes.IfStatement.TrueValue, TreeIndexes.IfStatement.FalseValue);
 
                 // An IF with fewer than three children throws IndexOutOfRangeException here.
                 expression = Expression.Condition(
-                    EvaluateCondition(p[0]), 
-                    p[1], 
-                    p[2]
+                    EvaluateCondition(p[TreeIndexes.IfStatement.Condition]), 
+                    p[TreeIndexes.IfStatement.TrueValue], 
+                    p[TreeIndexes.IfStatement.FalseValue]
                 );
             }
             else
@@ -445,7 +446,7 @@ namespace Renlerio.CalcEngine.Formulas
             {
                 case "COUNTIF":
                 {
-                    var countifRange = EnumerableToObjectArray(Compose(node.Children[0], inputs, treeLevel + 1,
+                    var countifRange = EnumerableToObjectArray(Compose(node.Children[TreeIndexes.AggregateFunction.Source], inputs, treeLevel + 1,
                         lambdaParameterAction, true));
 
                     var lambda = BuildAggregateConditional(node.Children[1], inputs, treeLevel + 1);
@@ -462,7 +463,7 @@ namespace Renlerio.CalcEngine.Formulas
                     // Only SUM asks for defaults on missing properties, so a missing element adds
                     // zero instead of failing; AVERAGE, COUNT, MAX and MIN see only present
                     // values.
-                    var aggregatedExpression = Compose(node.Children[0], inputs, treeLevel + 1, lambdaParameterAction, true,
+                    var aggregatedExpression = Compose(node.Children[TreeIndexes.AggregateFunction.Source], inputs, treeLevel + 1, lambdaParameterAction, true,
                         string.Equals(node.Token, "SUM", StringComparison.InvariantCultureIgnoreCase));
 
                     // Sum, Average, Max and Min bind to their non-generic numeric overloads; Count
@@ -477,7 +478,7 @@ namespace Renlerio.CalcEngine.Formulas
                 }
                 case "SUMIF":
                 {
-                    var sumifRange = Compose(node.Children[0], inputs, treeLevel + 1, lambdaParameterAction, true);
+                    var sumifRange = Compose(node.Children[TreeIndexes.AggregateFunction.Source], inputs, treeLevel + 1, lambdaParameterAction, true);
                     var lambda = BuildAggregateConditional(node.Children[1], inputs, treeLevel + 1);
 
                     // With a third argument the criteria range is tested and the sum range is
@@ -502,7 +503,7 @@ namespace Renlerio.CalcEngine.Formulas
                 }
                 case "INDEX":
                 {
-                    var indexedExpression = Compose(node.Children[0], inputs, treeLevel + 1, lambdaParameterAction, true);
+                    var indexedExpression = Compose(node.Children[TreeIndexes.AggregateFunction.Source], inputs, treeLevel + 1, lambdaParameterAction, true);
                     var indexRowNum = Compose(node.Children[1], inputs, treeLevel + 1, lambdaParameterAction);
                     var indexColumnNum = Compose(node.Children[2], inputs, treeLevel + 1, lambdaParameterAction);
 
@@ -524,8 +525,8 @@ namespace Renlerio.CalcEngine.Formulas
         {
             Expression expression;
 
-            var lhs = Compose(node.Children[0], inputs, treeLevel + 1, lambdaParameterAction);
-            var rhs = Compose(node.Children[1], inputs, treeLevel + 1, lambdaParameterAction);
+            var lhs = Compose(node.Children[TreeIndexes.Operation.LeftHandSide], inputs, treeLevel + 1, lambdaParameterAction);
+            var rhs = Compose(node.Children[TreeIndexes.Operation.RightHandSide], inputs, treeLevel + 1, lambdaParameterAction);
 
             switch (node.Token)
             {
